@@ -1,0 +1,9 @@
+namespace TorlaNex.Networking
+{
+	public enum ConnectionState
+	{
+		Disconnected,
+		Connecting,
+		Connected
+	}
+}
