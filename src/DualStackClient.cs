@@ -360,10 +360,11 @@ namespace TorlaNex.Networking.Client.Networking
 							// Set your placeholder to the current location
 							numExistingBytes = readPos;
 							// Read any incomplete messages that remain
-							if (previousRecieveBuffer.Length > readPos + 4)
+							if (previousRecieveBuffer.Length >= readPos + 4)
 							{
 								msgLength = NetMessage.Converter.ToInt32(previousRecieveBuffer, ref readPos);
 							}
+							else break;
 						}
 						else
 						{ 

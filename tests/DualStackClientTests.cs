@@ -114,6 +114,21 @@ public class DualStackClientTests : IDisposable
 		Assert.Equal(new[] { "hello", split }, messages);
 	}
 
+	[Theory]
+	[InlineData(9, "a", "hello")]
+	[InlineData(8, "ab", "hello")]
+	[InlineData(11, "abc", "")]
+	public void ShortMessageBeforeTheNextHeaderLeavesTheStreamWhole(int firstWrite, string first, string second)
+	{
+		Connect();
+		byte[] frames = Frame(first).Concat(Frame(second)).ToArray();
+		stream.Write(frames, 0, firstWrite);
+		Poll(() => messages.Count >= 1);
+		stream.Write(frames, firstWrite, frames.Length - firstWrite);
+		Poll(() => messages.Count >= 2);
+		Assert.Equal(new[] { first, second }, messages, StringComparer.Ordinal);
+	}
+
 	[Fact]
 	public void UnreliableMessagesTravelWithTheSession()
 	{
