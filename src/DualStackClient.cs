@@ -12,6 +12,12 @@ namespace TorlaNex.Networking.Client.Networking
 {
 	public static class IPv6Detection
 	{
+		/// <summary>
+		/// The addresses pinged to find whether IPv6 and IPv4 are supported
+		/// </summary>
+		public static string IPv6ProbeAddress = "2001:4860:4860::8888";
+		public static string IPv4ProbeAddress = "8.8.8.8";
+
 		public static IPv6SupportType GetCurrentIpVersion()
 		{
 			try
@@ -22,7 +28,7 @@ namespace TorlaNex.Networking.Client.Networking
 				{
 					using (var p = new Ping())
 					{
-						p.Send("2001:4860:4860::8888", 5);
+						p.Send(IPv6ProbeAddress, 5);
 					}
 
 					ipv6SUpport = true;
@@ -33,7 +39,7 @@ namespace TorlaNex.Networking.Client.Networking
 				{
 					using (var p = new Ping())
 					{
-						p.Send("8.8.8.8", 5);
+						p.Send(IPv4ProbeAddress, 5);
 					}
 
 					ipv4SUpport = true;

@@ -211,3 +211,25 @@ public class DualStackClientTests : IDisposable
 		Assert.Equal(2, messages.Count);
 	}
 }
+
+public class IPv6DetectionTests
+{
+	[Fact]
+	public void ProbesDecideTheSupportedVersions()
+	{
+		string ipv6 = IPv6Detection.IPv6ProbeAddress, ipv4 = IPv6Detection.IPv4ProbeAddress;
+		try
+		{
+			IPv6Detection.IPv4ProbeAddress = "127.0.0.1";
+			IPv6Detection.IPv6ProbeAddress = "::1";
+			Assert.Equal(IPv6SupportType.IPv4and6, IPv6Detection.GetCurrentIpVersion());
+			IPv6Detection.IPv6ProbeAddress = "";
+			Assert.Equal(IPv6SupportType.IPv4, IPv6Detection.GetCurrentIpVersion());
+		}
+		finally
+		{
+			IPv6Detection.IPv6ProbeAddress = ipv6;
+			IPv6Detection.IPv4ProbeAddress = ipv4;
+		}
+	}
+}
