@@ -231,6 +231,22 @@ namespace TorlaNex.Networking.Client.Networking
 		/// <param name="e">The Exception</param>
 		protected virtual void RaiseError(Exception e) { OnError(e);}
 
+		/// <summary>
+		/// Hands on a recieved message: to OnMessage at once when messageCallbackInstantly is set, else to the queue that Update() reads.
+		/// </summary>
+		protected void HandleIncomingMessage(ByteArr message)
+		{
+			recievedMessages++;
+			recievedBytes += (ulong)message.Length;
+			if (messageCallbackInstantly)
+			{
+				try { OnMessage(message); }
+				catch (Exception e) { RaiseError(e); }
+			}
+			else
+				lock (incomingMessageQueue) { incomingMessageQueue.Enqueue(message); }
+		}
+
 		protected void Encrypt(ByteArr data)
 		{
 			if(encryptor != null)

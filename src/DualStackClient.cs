@@ -227,10 +227,7 @@ namespace TorlaNex.Networking.Client.Networking
 						message = secondaryBuffer;
 
 						Decrypt(message);
-						lock (incomingMessageQueue)
-						{
-							incomingMessageQueue.Enqueue(message);
-						}
+						HandleIncomingMessage(message);
 					}
 				}
 				catch (Exception e)
@@ -275,6 +272,8 @@ namespace TorlaNex.Networking.Client.Networking
 							bytes = secondaryBuffer;
 
 							udpClient.BeginSend(bytes, bytes.Length, OnEndSendUdp, udpClient);
+							sentMessages++;
+							sentBytes += (ulong)bytes.Length - 16;
 							return;
 						}
 						catch (Exception e)
@@ -284,6 +283,8 @@ namespace TorlaNex.Networking.Client.Networking
 						}
 					}
 
+					sentMessages++;
+					sentBytes += (ulong)bytes.Length;
 					lock (outgoingTcpMessageQueue) { outgoingTcpMessageQueue.Add(bytes); }
 				}
 				catch (Exception e)
@@ -359,7 +360,7 @@ namespace TorlaNex.Networking.Client.Networking
 							Buffer.BlockCopy(previousRecieveBuffer, readPos, secondaryBuffer, 0, msgLength);
 
 							Decrypt(secondaryBuffer);
-							lock (incomingMessageQueue) { incomingMessageQueue.Enqueue(secondaryBuffer); }
+							HandleIncomingMessage(secondaryBuffer);
 
 							readPos += msgLength;
 

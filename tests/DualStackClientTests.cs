@@ -153,6 +153,24 @@ public class DualStackClientTests : IDisposable
 	}
 
 	[Fact]
+	public void CountersAndInstantCallbacksFollowTheMessages()
+	{
+		client.messageCallbackInstantly = true;
+		client.session = Guid.NewGuid();
+		Connect();
+		client.SendData(Arr("one"), MessageProtocol.Reliable);
+		client.SendData(Arr("three"), MessageProtocol.Unreliable);
+		Assert.Equal("one", Text(ReadFrame()));
+		udp.Receive(ref from);
+
+		stream.Write(Frame("four"));
+		Assert.True(SpinWait.SpinUntil(() => messages.Count == 1, 5000));
+		udp.Send(client.session.ToByteArray().Concat(Encoding.UTF8.GetBytes("fives")).ToArray(), 21, from);
+		Assert.True(SpinWait.SpinUntil(() => messages.Count == 2, 5000));
+		Assert.Equal((2UL, 8UL, 2UL, 9UL), (client.sentMessages, client.sentBytes, client.recievedMessages, client.recievedBytes));
+	}
+
+	[Fact]
 	public void RefusedConnectionRaisesErrorAndDisconnects()
 	{
 		listener.Stop();
