@@ -346,7 +346,7 @@ namespace TorlaNex.Networking.Client.Networking
 				// Number of bytes consumed by complete messages
 				numExistingBytes = 0;
 				int readPos = 0;
-				if (previousRecieveBuffer.Length > 4)
+				if (previousRecieveBuffer.Length >= 4)
 				{
 					int msgLength = NetMessage.Converter.ToInt32(previousRecieveBuffer, ref readPos);
 					if(debugInformation) OnDebugMessage("Read Size "+msgLength);

@@ -118,6 +118,7 @@ public class DualStackClientTests : IDisposable
 	[InlineData(9, "a", "hello")]
 	[InlineData(8, "ab", "hello")]
 	[InlineData(11, "abc", "")]
+	[InlineData(4, "", "hello")]
 	public void ShortMessageBeforeTheNextHeaderLeavesTheStreamWhole(int firstWrite, string first, string second)
 	{
 		Connect();
