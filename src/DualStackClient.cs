@@ -123,6 +123,7 @@ namespace TorlaNex.Networking.Client.Networking
 				tcpClient.LingerState = new LingerOption(false, 1);
 
 				recieveBuffer = new byte[bufferSize];
+				previousRecieveBuffer.SetLength(0);
 
 				mState = ConnectionState.Connecting;
 				OnDebugMessage("Beginning Connection to Server...");
@@ -321,6 +322,7 @@ namespace TorlaNex.Networking.Client.Networking
 		protected override void OnEndRecieve(IAsyncResult result)
 		{
 			TcpClient client = (TcpClient)result.AsyncState;
+			if (client != tcpClient) return;
 			int bytesRead = 0;
 
 			try
@@ -438,8 +440,9 @@ namespace TorlaNex.Networking.Client.Networking
 		/// </summary>
 		protected void ProcessOutgoingMessageQueue()
 		{
+			TcpClient client = tcpClient;
 			OnDebugMessage("Starting Send Thread");
-			while (mState == ConnectionState.Connected || outgoingTcpMessageQueue.Count > 0)
+			while (client == tcpClient && (mState == ConnectionState.Connected || outgoingTcpMessageQueue.Count > 0))
 			{
 				lock (outgoingTcpMessageQueue)
 				{
@@ -463,17 +466,17 @@ namespace TorlaNex.Networking.Client.Networking
 				if(D_Send) OnDebugMessage("" + mState + ":" + outgoingTcpMessageQueue.Count + (this == Current));
 			}
 
-			if (tcpClient != null)
+			if (client != null)
 			{
 				try
 				{
-					if (tcpClient.Connected)
-						tcpClient.Close();
+					if (client.Connected)
+						client.Close();
 				}
 				catch {}
 			}
 
-			tcpClient = null;
+			if (tcpClient == client) tcpClient = null;
 
 			OnDebugMessage("Disconnected from Server");
 			OnDebugMessage("Ending Send Thread");

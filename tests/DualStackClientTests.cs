@@ -189,6 +189,27 @@ public class DualStackClientTests : IDisposable
 	}
 
 	[Fact]
+	public void ReconnectingAtOnceClosesTheOldConnectionAndStartsClean()
+	{
+		Connect();
+		var oldStream = stream;
+		byte[] frames = Frame("whole").Concat(Frame("cut off")).ToArray();
+		stream.Write(frames, 0, frames.Length - 2);
+		Poll(() => messages.Count == 1);
+		client.Disconnect(1);
+		connected = false;
+		Connect();
+		Assert.Equal(0, oldStream.Read(new byte[1], 0, 1));
+		oldStream.Close();
+
+		stream.Write(Frame("fresh"));
+		Poll(() => messages.Count == 2);
+		Assert.Equal("fresh", messages[1]);
+		client.SendData(Arr("sent"), MessageProtocol.Reliable);
+		Assert.Equal("sent", Text(ReadFrame()));
+	}
+
+	[Fact]
 	public void StopDisconnectsResetsEventsAndRefusesToSend()
 	{
 		Connect();
