@@ -147,6 +147,7 @@ namespace TorlaNex.Networking.Client.Networking
 			{
 				OnDebugMessage("Disconnecting from Server...");
 				mState = ConnectionState.Disconnected; 
+				udpClient.Close();
 			}
 			base.Disconnect(reason);
 		}
@@ -189,7 +190,7 @@ namespace TorlaNex.Networking.Client.Networking
 
 		protected void OnEndRecieveUdp(IAsyncResult result)
 		{
-			udpClient = result.AsyncState as UdpClient;
+			UdpClient udpClient = result.AsyncState as UdpClient;
 			byte[] buffer = null;
 			try
 			{
@@ -197,6 +198,7 @@ namespace TorlaNex.Networking.Client.Networking
 				buffer = udpClient.EndReceive(result, ref endpoint);
 				udpClient.BeginReceive(OnEndRecieveUdp, udpClient); 
 			}
+			catch (ObjectDisposedException) { }
 			catch(Exception e)
 			{
 				RaiseError(e);

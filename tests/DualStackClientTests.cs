@@ -151,6 +151,9 @@ public class DualStackClientTests : IDisposable
 		client.udpDisabled = true;
 		client.SendData(Arr("tcp"), MessageProtocol.Unreliable);
 		Assert.Equal("tcp", Text(ReadFrame()));
+
+		client.Disconnect(1);
+		new UdpClient(from).Close();
 	}
 
 	[Fact]
