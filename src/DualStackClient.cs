@@ -28,10 +28,8 @@ namespace TorlaNex.Networking.Client.Networking
 				{
 					using (var p = new Ping())
 					{
-						p.Send(IPv6ProbeAddress, 5);
+						ipv6SUpport = p.Send(IPv6ProbeAddress, 5).Status == System.Net.NetworkInformation.IPStatus.Success;
 					}
-
-					ipv6SUpport = true;
 				}
 				catch (Exception e) { }
 
@@ -39,10 +37,8 @@ namespace TorlaNex.Networking.Client.Networking
 				{
 					using (var p = new Ping())
 					{
-						p.Send(IPv4ProbeAddress, 5);
+						ipv4SUpport = p.Send(IPv4ProbeAddress, 5).Status == System.Net.NetworkInformation.IPStatus.Success;
 					}
-
-					ipv4SUpport = true;
 				}
 				catch (Exception e) { }
 
@@ -185,6 +181,7 @@ namespace TorlaNex.Networking.Client.Networking
 			{
 				RaiseError(e);
 				Disconnect(253);
+				((TcpClient)result.AsyncState).Close();
 			}
 		}
 
@@ -269,12 +266,13 @@ namespace TorlaNex.Networking.Client.Networking
 									secondaryBuffer[readPos] = bytes[i];
 							}
 
+							udpClient.BeginSend(secondaryBuffer, secondaryBuffer.Length, OnEndSendUdp, udpClient);
+
 							// Return the original buffer as it's inside the secondary
 							ObjectPool<ByteArr>.Return(bytes);
 							// clean up and replace references
 							bytes = secondaryBuffer;
 
-							udpClient.BeginSend(bytes, bytes.Length, OnEndSendUdp, udpClient);
 							sentMessages++;
 							sentBytes += (ulong)bytes.Length - 16;
 							return;
