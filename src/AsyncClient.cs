@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 
-using TorlaNex.Utilities;
 using Ping = System.Net.NetworkInformation.Ping;
 using System.Runtime.CompilerServices;
 

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using TorlaNex.Utilities;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using TorlaNex.Utilities;
 using Ping = System.Net.NetworkInformation.Ping;
 using System.Net;
 
