@@ -21,13 +21,13 @@ namespace TorlaNex.Networking.Client.Networking
 		{
 			try
 			{
-				bool ipv4SUpport = false;
-				bool ipv6SUpport = false;
+				bool ipv4Support = false;
+				bool ipv6Support = false;
 				try
 				{
 					using (var p = new Ping())
 					{
-						ipv6SUpport = p.Send(IPv6ProbeAddress, 5).Status == System.Net.NetworkInformation.IPStatus.Success;
+						ipv6Support = p.Send(IPv6ProbeAddress, 5).Status == System.Net.NetworkInformation.IPStatus.Success;
 					}
 				}
 				catch (Exception e) { }
@@ -36,14 +36,14 @@ namespace TorlaNex.Networking.Client.Networking
 				{
 					using (var p = new Ping())
 					{
-						ipv4SUpport = p.Send(IPv4ProbeAddress, 5).Status == System.Net.NetworkInformation.IPStatus.Success;
+						ipv4Support = p.Send(IPv4ProbeAddress, 5).Status == System.Net.NetworkInformation.IPStatus.Success;
 					}
 				}
 				catch (Exception e) { }
 
-				if (ipv4SUpport && ipv6SUpport) return IPv6SupportType.IPv4and6;
-				else if (!ipv4SUpport && ipv6SUpport) return IPv6SupportType.IPv6;
-				else if (ipv4SUpport && !ipv6SUpport) return IPv6SupportType.IPv4;
+				if (ipv4Support && ipv6Support) return IPv6SupportType.IPv4and6;
+				else if (!ipv4Support && ipv6Support) return IPv6SupportType.IPv6;
+				else if (ipv4Support && !ipv6Support) return IPv6SupportType.IPv4;
 				else return IPv6SupportType.None;
 			}
 			catch (Exception)
