@@ -195,6 +195,7 @@ namespace TorlaNex.Networking.Client.Networking
 				udpClient.BeginReceive(OnEndRecieveUdp, udpClient); 
 			}
 			catch (ObjectDisposedException) { }
+			catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted) { }
 			catch(Exception e)
 			{
 				RaiseError(e);
